@@ -213,6 +213,20 @@ namespace BLEConnector
             }
         }
 
+        //
+        // Remove value Changed Handler
+        //
+        static private void RemoveValueChangedHandler()
+        {
+            // Counterpart of AddValueChangedHandler: detaches from the characteristic that was
+            // subscribed, so the next subscribe starts clean.
+            if (subscribedForNotifications)
+            {
+                registeredCharacteristic.ValueChanged -= Characteristic_ValueChanged;
+                subscribedForNotifications = false;
+            }
+        }
+
         public static async Task<string> GetBLEDevices(bool bSearch) {
 
             StringBuilder sb = new StringBuilder();
