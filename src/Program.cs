@@ -362,6 +362,8 @@ namespace BLEConnector
                             // The device and its status handler are set only after the service
                             // query succeeds.
                             selectedBluetoothLeDevice = bluetoothLeDevice;
+                            // Detached first, so that a reconnect or a retry does not attach it twice.
+                            selectedBluetoothLeDevice.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
                             selectedBluetoothLeDevice.ConnectionStatusChanged += Device_ConnectionStatusChanged;
 
                             var services = result.Services;
@@ -1059,6 +1061,8 @@ namespace BLEConnector
                                 //go! go! go!
                                 bThreadState = true;
                                 connector = new Thread(new ThreadStart(ConnectToDevice));
+                                // A background thread, so that exit (2D) ends the helper while it still retries.
+                                connector.IsBackground = true;
                                 connector.Start();
                             }
                         }

@@ -212,6 +212,9 @@ namespace BLEConnector.Tests
             Assert.Null(host.Frame(1000));
             host.Connect(0, Host.Button);
             Assert.Equal(A2, host.Frame());
+            host.Append("status|" + Host.Button + "|Disconnected");
+            Assert.Equal(A9, host.Frame());
+            Assert.Null(host.Frame(1000));
         }
 
         [Fact]
@@ -219,6 +222,7 @@ namespace BLEConnector.Tests
         {
             using (Host host = new Host().Handshake())
             {
+                host.Connect(0, "BluetoothLE#NotInRange");
                 host.Send(0x2D, 0);
                 Assert.True(host.Process.WaitForExit(10000));
                 Assert.Equal(0, host.Process.ExitCode);
