@@ -129,13 +129,12 @@ namespace Windows.Devices.Bluetooth
 
         public Task<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid serviceUuid, BluetoothCacheMode cacheMode)
         {
-            GattDeviceServicesResult result = new GattDeviceServicesResult { Status = GattCommunicationStatus.Unreachable, Services = new List<GattDeviceService>() };
-            if (ConnectionStatus == BluetoothConnectionStatus.Connected)
+            bool connected = ConnectionStatus == BluetoothConnectionStatus.Connected;
+            return Task.FromResult(new GattDeviceServicesResult
             {
-                result.Status = GattCommunicationStatus.Success;
-                result.Services = service.Uuid == serviceUuid ? new List<GattDeviceService> { service } : new List<GattDeviceService>();
-            }
-            return Task.FromResult(result);
+                Status = connected ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable,
+                Services = connected && service.Uuid == serviceUuid ? new List<GattDeviceService> { service } : new List<GattDeviceService>(),
+            });
         }
 
         internal static DeviceInformationCollection InRange(string selector)

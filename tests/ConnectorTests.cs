@@ -22,19 +22,21 @@ namespace BLEConnector.Tests
             "device|Bluetooth#Bluetooth00:11:22:33:44:55-66:77:88:99:aa:bb|Headset|0000110B-0000-1000-8000-00805F9B34FB|0000110C-0000-1000-8000-00805F9B34FB|Read\n";
 
         private readonly string folder = Directory.CreateTempSubdirectory("bleconnector").FullName;
+        private readonly string devicesFile;
         private readonly BlockingCollection<byte[]> frames = new BlockingCollection<byte[]>();
         public readonly Process Process;
 
         public Host(string devices = Devices, string argument = "")
         {
-            File.WriteAllText(Path.Combine(folder, "devices.txt"), devices);
+            devicesFile = Path.Combine(folder, "devices.txt");
+            File.WriteAllText(devicesFile, devices);
             ProcessStartInfo start = new ProcessStartInfo("dotnet", "BLEConnector.dll " + argument)
             {
                 WorkingDirectory = AppContext.BaseDirectory,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
-            start.Environment["BLUETOOTH_STANDIN"] = Path.Combine(folder, "devices.txt");
+            start.Environment["BLUETOOTH_STANDIN"] = devicesFile;
             start.Environment["HOME"] = folder;
             Process = Process.Start(start);
             if (argument == "")
@@ -82,7 +84,7 @@ namespace BLEConnector.Tests
 
         public void Append(string line)
         {
-            File.AppendAllText(Path.Combine(folder, "devices.txt"), line + "\n");
+            File.AppendAllText(devicesFile, line + "\n");
         }
 
         public Host Handshake()
