@@ -120,7 +120,10 @@ namespace BLEConnector
                     buffer[2] = 0;
                     buffer[3] = 0;
 
-                    stdout.Write(buffer, 0, buffer.Length);
+                    lock (stdout)
+                    {
+                        stdout.Write(buffer, 0, buffer.Length);
+                    }
 
                     writeLog("Characteristic_ValueChanged: cmd=" + cmd);
                 }
@@ -155,7 +158,10 @@ namespace BLEConnector
                     buffer[1] = 0;
                     buffer[2] = 0;
                     buffer[3] = 0;
-                    stdout.Write(buffer, 0, buffer.Length);
+                    lock (stdout)
+                    {
+                        stdout.Write(buffer, 0, buffer.Length);
+                    }
 
                     writeLog("Device_ConnectionStatusChanged: cmd=" + buffer[0]);
                 }
@@ -360,7 +366,14 @@ namespace BLEConnector
                         if (result.Status == GattCommunicationStatus.Success)
                         {
                             // The device and its status handler are set only after the service
-                            // query succeeds.
+                            // query succeeds. A device selected before is detached and released
+                            // first, so that its status is no longer reported.
+                            if (selectedBluetoothLeDevice != null && selectedBluetoothLeDevice != bluetoothLeDevice)
+                            {
+                                Program.RemoveValueChangedHandler();
+                                selectedBluetoothLeDevice.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
+                                selectedBluetoothLeDevice.Dispose();
+                            }
                             selectedBluetoothLeDevice = bluetoothLeDevice;
                             // Detached first, so that a reconnect or a retry does not attach it twice.
                             selectedBluetoothLeDevice.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
@@ -555,6 +568,11 @@ namespace BLEConnector
                             writeLog("Bluetooth radio is not on." + ex.Message);
                         }
                     }
+                    // A device that was not selected is released here.
+                    if (bluetoothLeDevice != selectedBluetoothLeDevice)
+                    {
+                        bluetoothLeDevice.Dispose();
+                    }
                 }
             }
             catch (Exception)
@@ -595,7 +613,10 @@ namespace BLEConnector
                     response[2] = 0;
                     response[3] = 0;
 
-                    stdout.Write(response, 0, response.Length);
+                    lock (stdout)
+                    {
+                        stdout.Write(response, 0, response.Length);
+                    }
 
                     break;
                 }
@@ -711,7 +732,8 @@ namespace BLEConnector
 
         /// <summary>
         /// This is a minimal scanner for one flat object of quoted string values. Only the keys
-        /// "id" and "type" are kept, in the parsedID and parsedType fields. A pair is applied when
+        /// "id" and "type" are kept, in the parsedID and parsedType fields. Both start empty on each
+        /// call, so a missing key is empty and not the previous request's. A pair is applied when
         /// its comma or the closing brace is reached, so the last pair counts only once the '}' is
         /// seen. Characters between quotes before the colon form the name. Characters between
         /// quotes after it form the value. Anything outside quotes is dropped.
@@ -724,6 +746,8 @@ namespace BLEConnector
             bool bColonChecked = false;
             string name = "";
             string value = "";
+            parsedID = "";
+            parsedType = "";
 
             for (int i = 0; i < jsonContent.Length; i++)
             {
@@ -929,9 +953,13 @@ namespace BLEConnector
                         header[3] = (byte)((list.Length % 256) & 0xFF); 
 
                         // PPT App handler received response bug is existing. So adjust sending operation
-                        stdout.Write(header, 0, 4);
-                        stdout.Flush();
-                        stdout.Write(list, 0, list.Length);
+                        // The lock keeps frames from other threads out from between the two writes.
+                        lock (stdout)
+                        {
+                            stdout.Write(header, 0, 4);
+                            stdout.Flush();
+                            stdout.Write(list, 0, list.Length);
+                        }
                     }
 
                     //CONNECT
@@ -941,8 +969,8 @@ namespace BLEConnector
 
                         // A connect is acted on only when the device type index differs from the
                         // current one. A second connect with the same index is ignored, even with
-                        // a different id. 0xFF means no target, so after a disconnect any index
-                        // goes through.
+                        // a different id. 0xFF means no target, so after a disconnect or a
+                        // rejected connect any index goes through.
                         if (targetDevice != header[1])
                         {
                             targetDevice = header[1];
@@ -950,7 +978,8 @@ namespace BLEConnector
                             if (content == null)
                             {
                                 writeLog("There is no target device id and name");
-                                return;
+                                targetDevice = 0xFF;
+                                continue;
                             }
 
                             string json = Encoding.UTF8.GetString(content);
@@ -977,7 +1006,8 @@ namespace BLEConnector
                             if (targetDeviceID.Length == 0)
                             {
                                 writeLog("There is no target device id");
-                                return;
+                                targetDevice = 0xFF;
+                                continue;
                             }
 
                             //change target service and charac
@@ -991,7 +1021,8 @@ namespace BLEConnector
                                 if (targetDeviceType.Length == 0)
                                 {
                                     writeLog("There is no target device type");
-                                    return;
+                                    targetDevice = 0xFF;
+                                    continue;
                                 }
 
                                 writeLog("Connector connect targetDeviceType=" + targetDeviceType);
@@ -1001,7 +1032,8 @@ namespace BLEConnector
                                 if (type == null)
                                 {
                                     writeLog("There is no target device type(" + targetDeviceType + ") in BLETypes");
-                                    return;
+                                    targetDevice = 0xFF;
+                                    continue;
                                 }
 
                                 if (bDebug == true)
@@ -1055,7 +1087,7 @@ namespace BLEConnector
                                 if (connector != null)
                                 {
                                     bThreadState = false;
-                                    connector.Join();
+                                    connector?.Join();
                                 }
 
                                 //go! go! go!
@@ -1078,7 +1110,7 @@ namespace BLEConnector
                         if (connector != null)
                         {
                             bThreadState = false;
-                            connector.Join();
+                            connector?.Join();
                         }
 
                         DisconnectFromDevice().GetAwaiter().GetResult();
@@ -1092,7 +1124,10 @@ namespace BLEConnector
                         response[2] = 0;
                         response[3] = 0;
 
-                        stdout.Write(response, 0, response.Length);
+                        lock (stdout)
+                        {
+                            stdout.Write(response, 0, response.Length);
+                        }
                     }
                     else if (header[0] == 0x2D)
                     {

@@ -87,7 +87,7 @@ namespace Windows.Devices.Bluetooth
 
     public enum BluetoothConnectionStatus { Disconnected, Connected }
 
-    public class BluetoothLEDevice
+    public class BluetoothLEDevice : IDisposable
     {
         // the devices in range, in file order, and how many whole lines of the file were acted on
         private static readonly List<BluetoothLEDevice> devices = new List<BluetoothLEDevice>();
@@ -112,6 +112,12 @@ namespace Windows.Devices.Bluetooth
             id = fields[1];
             name = fields[2];
             service = new GattDeviceService(Guid.Parse(fields[3]), new GattCharacteristic(Guid.Parse(fields[4]), Enum.Parse<GattCharacteristicProperties>(fields[5])));
+        }
+
+        // One object stands for each device and FromIdAsync hands it out again, so there is no
+        // handle of its own to release.
+        public void Dispose()
+        {
         }
 
         public static string GetDeviceSelector()

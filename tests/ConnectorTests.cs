@@ -172,11 +172,14 @@ namespace BLEConnector.Tests
         }
 
         [Fact]
-        public void ConnectWithATypeFromTheIniFile()
+        public void ConnectWithATypeFromTheIniFileLeavesTheEarlierDevice()
         {
             using Host host = new Host().Handshake();
+            host.Connect(0, Host.Button);
+            Assert.Equal(A2, host.Frame());
             host.Connect(1, Host.Remote, "Remote");
             Assert.Equal(A2, host.Frame());
+            host.Append("status|" + Host.Button + "|Disconnected");
             host.Append("notify|" + Host.Remote + "|01");
             Assert.Equal(new byte[] { 0xD1, 0, 0, 0 }, host.Frame());
         }
@@ -184,12 +187,13 @@ namespace BLEConnector.Tests
         [Theory]
         [InlineData(Host.Remote, "Unknown")]
         [InlineData("", "Remote")]
-        public void ConnectWithAnUnknownTypeOrNoIdEnds(string id, string type)
+        public void ConnectWithAnUnknownTypeOrNoIdIsRejectedAlone(string id, string type)
         {
             using Host host = new Host().Handshake();
             host.Connect(1, id, type);
-            Assert.Null(host.Frame());
-            Assert.True(host.Process.WaitForExit(10000));
+            Assert.Null(host.Frame(500));
+            host.Connect(1, Host.Remote, "Remote");
+            Assert.Equal(A2, host.Frame());
         }
 
         [Fact]
