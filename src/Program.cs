@@ -1087,6 +1087,7 @@ namespace BLEConnector
                                 if (connector != null)
                                 {
                                     bThreadState = false;
+                                    // Read again here, as the retry thread clears connector when it ends.
                                     connector?.Join();
                                 }
 
@@ -1110,6 +1111,7 @@ namespace BLEConnector
                         if (connector != null)
                         {
                             bThreadState = false;
+                            // Read again here, as the retry thread clears connector when it ends.
                             connector?.Join();
                         }
 
