@@ -575,8 +575,16 @@ namespace BLEConnector
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (bDebug == true)
+                {
+                    Console.Out.WriteLine("Error searching device: " + ex.Message);
+                }
+                else
+                {
+                    writeLog("Error searching device: " + ex.Message);
+                }
             }
         }
 
