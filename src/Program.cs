@@ -84,9 +84,9 @@ namespace BLEConnector
             int read = 0;
             while (read < length)
             {
-                int librd = stdin.Read(buffer, read, length - read);
-                if (librd <= 0) return 0;
-                read += librd;
+                int received = stdin.Read(buffer, read, length - read);
+                if (received <= 0) return 0;
+                read += received;
             }
             return read;
         }
