@@ -380,10 +380,10 @@ namespace BLEConnector
                             selectedBluetoothLeDevice.ConnectionStatusChanged += Device_ConnectionStatusChanged;
 
                             var services = result.Services;
-                            IEnumerator<GattDeviceService> sEum = services.GetEnumerator();
-                            while (sEum.MoveNext())
+                            IEnumerator<GattDeviceService> sEnum = services.GetEnumerator();
+                            while (sEnum.MoveNext())
                             {
-                                var service = sEum.Current;
+                                var service = sEnum.Current;
                                 if (bDebug == true)
                                 {
                                     Console.Out.WriteLine("Found service: " + service.Uuid);
@@ -455,10 +455,10 @@ namespace BLEConnector
                                     characteristics = new List<GattCharacteristic>();
                                 }
 
-                                IEnumerator<GattCharacteristic> cEum = characteristics.GetEnumerator();
-                                while (cEum.MoveNext())
+                                IEnumerator<GattCharacteristic> cEnum = characteristics.GetEnumerator();
+                                while (cEnum.MoveNext())
                                 {
-                                    GattCharacteristic c = cEum.Current;
+                                    GattCharacteristic c = cEnum.Current;
                                     if (bDebug == true)
                                     {
                                         Console.Out.WriteLine("Found GattCharacteristic: " + c.Uuid);
