@@ -22,7 +22,7 @@ namespace BLEConnector
 {
     partial class Program
     {
-        // Gra for standard service
+        // Guid for standard service
         private static readonly Guid STANDARD_SERVICEUUID = new Guid("0000FFE0-0000-1000-8000-00805F9B34FB");
         private static readonly Guid STANDARD_CHARACUUID = new Guid("0000FFE1-0000-1000-8000-00805F9B34FB");
 
@@ -75,7 +75,7 @@ namespace BLEConnector
         private static string parsedID = "";
         private static string parsedType = "";
 
-        //Read da=ta from stdin
+        //Read data from stdin
         private static int readData(byte[] buffer, int length)
         {
             // Stream.Read may return fewer bytes than asked, so this loops until the full length
