@@ -964,7 +964,7 @@ namespace BLEConnector
                         // The lock keeps frames from other threads out from between the two writes.
                         lock (stdout)
                         {
-                            stdout.Write(header, 0, 4);
+                            stdout.Write(header, 0, header.Length);
                             stdout.Flush();
                             stdout.Write(list, 0, list.Length);
                         }
@@ -1205,7 +1205,7 @@ namespace BLEConnector
             // Values longer than 254 characters are cut off. A missing key or file gives an empty
             // string.
             StringBuilder temp = new StringBuilder(255);
-            GetPrivateProfileString(Section, Key, "", temp, 255, Path);
+            GetPrivateProfileString(Section, Key, "", temp, temp.Capacity, Path);
             return temp.ToString();
         }
     }
