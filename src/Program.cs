@@ -856,7 +856,7 @@ namespace BLEConnector
 
                 //for get List
                 Console.WriteLine("Searching all Bluetooth list >>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
-                string aList = GetBLEDevices(true).GetAwaiter().GetResult();
+                GetBLEDevices(true).GetAwaiter().GetResult();
 
                 Console.WriteLine("Searching only BLE list >>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
                 string devicesList = GetBLEDevices(false).GetAwaiter().GetResult();
